@@ -971,7 +971,7 @@ namespace AlviTra
 
         private bool FileActionAdd(CFileInfo fi, string baseURI)
         {
-            bool cancelUpdate = false;
+            cancelUpdate = false;
 
             curFI = fi;
             string downloadURI = baseURI + curFI.Source;
@@ -995,7 +995,7 @@ namespace AlviTra
                     wc.DownloadFileAsync(new Uri(downloadURI), tempFile);
                 }
 
-                while (!downloadComplete)
+                while (!downloadComplete && !cancelUpdate)
                 {
                     DoEvents();
                 }
@@ -1146,7 +1146,7 @@ namespace AlviTra
 
         private bool FontsActionAdd(CFontsInfo fi, string baseURI)
         {
-            bool cancelUpdate = false;
+            cancelUpdate = false;
 
             curFontInfo = fi;
             string downloadURI = baseURI + curFontInfo.Source;
@@ -1154,7 +1154,7 @@ namespace AlviTra
             try
             {
                 // download file to temp
-                tempFile = UpdaterUtils.GetTempFolder();
+                tempFile = UpdaterUtils.GetTempFile();
                 if (File.Exists(tempFile))
                 {
                     File.Delete(tempFile);
@@ -1170,7 +1170,7 @@ namespace AlviTra
                     wc.DownloadFileAsync(new Uri(downloadURI), tempFile);
                 }
 
-                while (!downloadComplete)
+                while (!downloadComplete && !cancelUpdate)
                 {
                     DoEvents();
                 }
