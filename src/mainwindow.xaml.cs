@@ -686,6 +686,10 @@ namespace AlviTra
 
                 foreach (CFontsInfo fi in vi.Fonts)
                 {
+                    if (cancelUpdate)
+                    {
+                        break;
+                    }
                     switch (fi.Action)
                     {
                         case EFontsAction.Install:
