@@ -42,29 +42,15 @@ namespace AlviTraLib
             MSFSPath = FindMSFS();
             MSFSAvail = Directory.Exists(MSFSPath);
 
-            P3D5Path = RegistryPath(false, false, @"SOFTWARE\Lockheed Martin\Prepar3D v5", "SetupPath");
-            P3D5Avail = Directory.Exists(P3D5Path);
-            P3D5Version = FileVersion(P3D5Path, "Prepar3D.exe");
-            P3D4Path = RegistryPath(false, false, @"SOFTWARE\Lockheed Martin\Prepar3D v4", "SetupPath");
-            P3D4Avail = Directory.Exists(P3D4Path);
-            P3D4Version = FileVersion(P3D4Path, "Prepar3D.exe");
-            P3D3Path = RegistryPath(false, false, @"SOFTWARE\Lockheed Martin\Prepar3D v3", "SetupPath");
-            P3D3Avail = Directory.Exists(P3D3Path);
-            P3D3Version = FileVersion(P3D3Path, "Prepar3D.exe");
-            FSXSEPath = RegistryPath(true, false, @"SOFTWARE\Microsoft\Microsoft Games\Flight Simulator - Steam Edition\10.0", "AppPath");
-            FSXSEAvail = Directory.Exists(FSXSEPath);
-            FSXSEVersion = FileVersion(FSXSEPath, "fsx.exe");
-            FSXPath = RegistryPath(false, true, @"SOFTWARE\Microsoft\Microsoft Games\Flight Simulator\10.0", "SetupPath");
-            FSXAvail = Directory.Exists(FSXPath);
-            FSXVersion = FileVersion(FSXPath, "fsx.exe");
+            (P3D5Path, P3D5Avail, P3D5Version) = FindRegistrySim(false, false, @"SOFTWARE\Lockheed Martin\Prepar3D v5", "SetupPath", "Prepar3D.exe");
+            (P3D4Path, P3D4Avail, P3D4Version) = FindRegistrySim(false, false, @"SOFTWARE\Lockheed Martin\Prepar3D v4", "SetupPath", "Prepar3D.exe");
+            (P3D3Path, P3D3Avail, P3D3Version) = FindRegistrySim(false, false, @"SOFTWARE\Lockheed Martin\Prepar3D v3", "SetupPath", "Prepar3D.exe");
+            (FSXSEPath, FSXSEAvail, FSXSEVersion) = FindRegistrySim(true, false, @"SOFTWARE\Microsoft\Microsoft Games\Flight Simulator - Steam Edition\10.0", "AppPath", "fsx.exe");
+            (FSXPath, FSXAvail, FSXVersion) = FindRegistrySim(false, true, @"SOFTWARE\Microsoft\Microsoft Games\Flight Simulator\10.0", "SetupPath", "fsx.exe");
 
-            XP11Path = new List<string>();
-            XP11Version = new List<string>();
-            FindXPlane("x-plane_install_11.txt", XP11Path, XP11Version);
+            (XP11Path, XP11Version) = FindXPlane("x-plane_install_11.txt");
             XP11Avail = XP11Path.Count > 0;
-            XP10Path = new List<string>();
-            XP10Version = new List<string>();
-            FindXPlane("x-plane_install_10.txt", XP10Path, XP10Version);
+            (XP10Path, XP10Version) = FindXPlane("x-plane_install_10.txt");
             XP10Avail = XP10Path.Count > 0;
         }
 
@@ -82,6 +68,14 @@ namespace AlviTraLib
                 case EPlatform.XP10: return XP10Avail;
                 default: return false;
             }
+        }
+
+        // the sim's folder from the registry, whether it exists, and the file version of its exe
+        private static (string, bool, string) FindRegistrySim(bool currentUser, bool view32, string key, string value, string exe)
+        {
+            string folder = RegistryPath(currentUser, view32, key, value);
+            string file = Path.Combine(folder, exe);
+            return (folder, Directory.Exists(folder), folder != "" && File.Exists(file) ? FileVersionInfo.GetVersionInfo(file).FileVersion ?? "" : "");
         }
 
         private static string RegistryPath(bool currentUser, bool view32, string key, string value)
@@ -104,12 +98,6 @@ namespace AlviTraLib
             }
         }
 
-        private static string FileVersion(string folder, string exe)
-        {
-            string file = Path.Combine(folder, exe);
-            return folder != "" && File.Exists(file) ? FileVersionInfo.GetVersionInfo(file).FileVersion ?? "" : "";
-        }
-
         private static string FindMSFS()
         {
             string[] cfgFiles =
@@ -126,12 +114,15 @@ namespace AlviTraLib
             return line == null ? "" : Path.Combine(line.Substring("InstalledPackagesPath".Length).Trim().Trim('"'), "Community");
         }
 
-        private static void FindXPlane(string listFile, List<string> paths, List<string> versions)
+        // the install folders that exist, and the version that each one's Log.txt names
+        private static (List<string>, List<string>) FindXPlane(string listFile)
         {
+            List<string> paths = new List<string>();
+            List<string> versions = new List<string>();
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), listFile);
             if (!File.Exists(file))
             {
-                return;
+                return (paths, versions);
             }
             foreach (string folder in File.ReadAllLines(file).Select(l => l.Trim()).Where(Directory.Exists))
             {
@@ -142,6 +133,7 @@ namespace AlviTraLib
                 int at = Array.IndexOf(words, "X-Plane");
                 versions.Add(at >= 0 && at + 1 < words.Length ? words[at + 1] : "");
             }
+            return (paths, versions);
         }
     }
 }
