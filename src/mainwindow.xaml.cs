@@ -220,6 +220,7 @@ namespace AlviTra
             }
             else
             {
+                bUpdate.IsEnabled = false;
                 AddToLog(_res("sicNoUpdates"), false);
             }
         }
@@ -600,6 +601,7 @@ namespace AlviTra
 
             AddToLog("", false);
             Version newVersion = null;
+            cancelUpdate = false;
 
             pbProgress.Visibility = Visibility.Visible;
 
@@ -651,8 +653,8 @@ namespace AlviTra
                 if (pi.CurrentVersion < vi.MinVersion)
                 {
                     AddToLog(string.Format(_res("updMinVersion"), vi.MinVersion), false);
-                    Mouse.OverrideCursor = null;
-                    return false;
+                    cancelUpdate = true;
+                    break;
                 }
 
 
@@ -719,7 +721,7 @@ namespace AlviTra
 
             pbProgress.Visibility = Visibility.Hidden;
 
-            if(!cancelUpdate)
+            if(!cancelUpdate && newVersion != null)
             {
                 // write new version number
                 pi.UpdateVersion(newVersion);
@@ -1422,6 +1424,11 @@ namespace AlviTra
 
         private void WriteLog(string text)
         {
+            if (ls == null)
+            {
+                return;
+            }
+
             string logEntry = string.Format("{0}", text);
             ls.WriteLine(logEntry);
             ls.Flush();
