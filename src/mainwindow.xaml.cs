@@ -69,6 +69,7 @@ namespace AlviTra
             if (!LoadURIs())
             {
                 Application.Current.Shutdown();
+                return;
             }
             AddToLog("URIs loaded", true);
 
@@ -76,6 +77,7 @@ namespace AlviTra
             if (!config.LoadConfig())
             {
                 Application.Current.Shutdown();
+                return;
             }
             AddToLog("Configurations loaded", true);
 
@@ -272,6 +274,10 @@ namespace AlviTra
                 else
                 {
                     server = config.UseEUServer ? serverEU : serverWorld;
+                    if (!server.EndsWith("/"))
+                    {
+                        server = server + "/";
+                    }
 
                     LogConfigInfo();
 
@@ -1471,7 +1477,7 @@ namespace AlviTra
 
         private string FilterName(string name)
         {
-            return name.Replace('/', '_').Replace('\\', '_').Replace('*', 'x').Replace('?', 'x');
+            return name.Replace('/', '_').Replace('\\', '_').Replace('*', 'x').Replace('?', 'x').Replace(':', '_').Replace('"', '_').Replace('<', '_').Replace('>', '_').Replace('|', '_');
         }
 
         #endregion
