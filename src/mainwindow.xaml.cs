@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -601,7 +600,6 @@ namespace AlviTra
 
         private bool InstallUpdate(CProductInfo pi)
         {
-            int cnt = 0;
             string downloadUri = server + pi.AUID + "/";
             bool rebootNeeded = false;
 
@@ -626,7 +624,6 @@ namespace AlviTra
 
             foreach (CVersionInfo vi in pi.Versions)
             {
-                cnt++;
                 // check if the update is above our current version
                 if (pi.CurrentVersion >= vi.Release || vi.Obsolete)
                 {
@@ -1028,8 +1025,7 @@ namespace AlviTra
             bool cancelUpdate = false;
 
             curFI = fi;
-            string downloadURI = baseURI + curFI.Source;
-            string delFile = "";
+            string delFile;
 
             if (!fi.CustomDest)
             {
@@ -1075,9 +1071,7 @@ namespace AlviTra
             bool cancelUpdate = false;
 
             curFI = fi;
-            string downloadURI = baseURI + curFI.Source;
-
-            string delFolder = "";
+            string delFolder;
 
             if (!fi.CustomDest)
             {
@@ -1122,7 +1116,6 @@ namespace AlviTra
         {
             bool cancelUpdate = false;
             curFI = fi;
-            string downloadURI = baseURI + curFI.Source;
             string execPath = Path.Combine(curFI.Dest, curFI.Source);
             // in case the archive was created using linux:
             execPath = execPath.Replace("/", "\\");
