@@ -1211,7 +1211,7 @@ namespace AlviTra
             foreach (CLiveryInfo li in pi.Liveries)
             {
                 string file = Path.Combine(pi.AddonName, "SimObjects", "Airplanes", li.Path, "aircraft.cfg");
-                if (!AircraftCfgLib.AircraftConfig.RestoreLiveries(file, li.TempFile))
+                if (!AircraftConfig.RestoreLiveries(file, li.TempFile))
                 {
                     return false;
                 }
@@ -1262,7 +1262,7 @@ namespace AlviTra
 
         private bool CheckForUpdaterUpdates(ref bool exitApp)
         {
-            CUpdaterInfo updaterUpdt = new CUpdaterInfo(); ;
+            CUpdaterInfo updaterUpdt = new CUpdaterInfo();
 
             if(!updaterUpdt.GetInstalledVersion())
             {
